@@ -6,6 +6,7 @@ using System.Net.Http;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
+using System.Runtime.InteropServices;
 
 static class ApplicationConfiguration
 {
@@ -13,6 +14,8 @@ static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        try { SetProcessDpiAwarenessContext(-4); } catch { }   // -4: DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2
     }
+
+    [DllImport("user32.dll")] static extern bool SetProcessDpiAwarenessContext(nint value);
 }

@@ -36,7 +36,7 @@ static class Lyrics
             string cleanTitle = Regex.Replace(title, @"\s*[\(\[].*?(official|video|audio|lyric|visuali[sz]er|remaster).*?[\)\]]", "", RegexOptions.IgnoreCase).Trim();
             // "A feat. B" and "A & B" both give "A".
             string first = artist.Split(new[] { " & ", ", ", " x ", " feat" }, StringSplitOptions.None)[0].Trim();
-            string url = "https://lrclib.net/api/search?track_name=" + Uri.EscapeDataString(cleanTitle) + "&artist_name=" + Uri.EscapeDataString(first);
+            string url = (Environment.GetEnvironmentVariable("YTMUSIC_LYRICS_URL") ?? "https://lrclib.net/api/search") + "?track_name=" + Uri.EscapeDataString(cleanTitle) + "&artist_name=" + Uri.EscapeDataString(first);
             using var doc = JsonDocument.Parse(await Http.GetStringAsync(url));
             JsonElement? best = null;
             double bestScore = double.MaxValue;
