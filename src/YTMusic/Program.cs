@@ -40,6 +40,7 @@ static class Program
         var form = new MainForm(selfTest, probePath);
         if (!selfTest)
         {
+            _ = form.Handle;                           // BeginInvoke needs the handle before the first signal
             new Thread(() =>
             {
                 while (show.WaitOne())
