@@ -2,10 +2,6 @@
  * Sets process-wide Windows Forms defaults: visual styles, GDI text rendering and per-monitor DPI
  * awareness. It must run before any form exists.
  */
-using System.Net.Http;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
 using System.Runtime.InteropServices;
 
 static class ApplicationConfiguration

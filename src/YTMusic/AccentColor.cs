@@ -5,7 +5,6 @@
  * clamped into a band before FromHsl rebuilds RGB.
  */
 using System.Drawing;
-using System.Drawing.Drawing2D;
 
 namespace YTMusic;
 

@@ -4,9 +4,6 @@
  * background thread in the first instance waits on that event and asks the main form to show
  * itself. Self-test and probe runs skip both the hand-off and the listener.
  */
-using System.Text.Json;
-using Microsoft.Web.WebView2.Core;
-
 namespace YTMusic;
 
 static class Program
