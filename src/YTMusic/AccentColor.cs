@@ -16,7 +16,7 @@ static class AccentColor
         using var src = new Bitmap(ms);
         using var small = new Bitmap(src, 40, 40);
         var weight = new double[36];
-        var acc = new double[36];
+        var accR = new double[36];
         var accG = new double[36];
         var accB = new double[36];
         double total = 0;
@@ -31,8 +31,8 @@ static class AccentColor
             // Weight favours vivid pixels. (200,50,50) has max 0.78 and sat 0.75, so w ≈ 0.44,
             // while a pixel that only just passes the filter weighs under 0.03.
             double w = sat * sat * max;
-            int b = (int)(p.GetHue() / 10f) % 36;
-            weight[b] += w; acc[b] += p.R * w; accG[b] += p.G * w; accB[b] += p.B * w; total += w;
+            int bin = (int)(p.GetHue() / 10f) % 36;
+            weight[bin] += w; accR[bin] += p.R * w; accG[bin] += p.G * w; accB[bin] += p.B * w; total += w;
         }
         // Each weight is at most 1, so a total under 4 means the art is nearly all dark or grey.
         if (total < 4) return null;
@@ -44,10 +44,10 @@ static class AccentColor
             double score = weight[(i + 35) % 36] * 0.5 + weight[i] + weight[(i + 1) % 36] * 0.5;
             if (score > bestScore) { bestScore = score; best = i; }
         }
-        double r = 0, g = 0, b2 = 0, wsum = 0;
+        double r = 0, g = 0, b = 0, wsum = 0;
         foreach (int i in new[] { (best + 35) % 36, best, (best + 1) % 36 })
-        { r += acc[i]; g += accG[i]; b2 += accB[i]; wsum += weight[i]; }
-        var c = Color.FromArgb((int)(r / wsum), (int)(g / wsum), (int)(b2 / wsum));
+        { r += accR[i]; g += accG[i]; b += accB[i]; wsum += weight[i]; }
+        var c = Color.FromArgb((int)(r / wsum), (int)(g / wsum), (int)(b / wsum));
         double h = c.GetHue();
         double s = Math.Clamp(c.GetSaturation(), 0.55, 0.9);
         double l = Math.Clamp(c.GetBrightness(), 0.58, 0.7);
