@@ -108,13 +108,12 @@ sealed class DiscordRpc : IDisposable
             // A null activity, sent when paused or untitled, clears the status.
             if (playing && title.Length > 0)
             {
-                var ts = startSec;
                 actObj = new
                 {
                     type = 2,
                     details = Clip(title),
                     state = Clip(artist.Length > 0 ? artist : "YouTube Music"),
-                    timestamps = dur > 0 ? new { start = ts * 1000L, end = (ts + (long)dur) * 1000L } : null,
+                    timestamps = dur > 0 ? new { start = startSec * 1000L, end = (startSec + (long)dur) * 1000L } : null,
                     assets = art.StartsWith("https://") ? new { large_image = art, large_text = Clip(title) } : null
                 };
             }
