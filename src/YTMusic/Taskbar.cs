@@ -82,7 +82,6 @@ internal sealed partial class Taskbar
             // _playing is stored even before the buttons are added, so the first add shows the
             // matching icon.
             if (playing != _playing) { _playing = playing; if (_added) _tb.ThumbBarUpdateButtons(_hwnd, 3, Buttons()); }
-            else _playing = playing;
             // With nothing loaded or no duration, the progress state is cleared and no value is
             // sent, so a zero total never reaches SetProgressValue.
             if (!loaded || dur <= 0) { _tb.SetProgressState(_hwnd, 0); return; }
